@@ -35,6 +35,8 @@ static class World
     /// <summary>A dormant mimic present spawned by the host at a point in the building.</summary>
     internal static MimicGift Dormant(Vector3 at)
     {
+        // Dormant mimics are cleared in ship phase, so the ship has landed.
+        if (StartOfRound.Instance.inShipPhase) StartOfRound.Instance.LandShip();
         var mimic = Level.Spawn<MimicGift>(MimicAssets.Definition, at);
         Engine.Step();
         return mimic;
