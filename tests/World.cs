@@ -51,6 +51,13 @@ static class World
         return mimic;
     }
 
+    /// <summary>Runs frames until the condition holds, for at most the given seconds.</summary>
+    internal static void Until(System.Func<bool> condition, float seconds = 10f)
+    {
+        double until = Time.timeAsDouble + seconds;
+        while (!condition() && Time.timeAsDouble < until) Engine.Step();
+    }
+
     internal static string Payload(WireMessage message)
     {
         using var reader = new FastBufferReader(message.Payload, Unity.Collections.Allocator.Temp);
