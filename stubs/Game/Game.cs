@@ -36,7 +36,6 @@ public sealed class AllItemsList : ScriptableObject
 
 public sealed class EnemyType : ScriptableObject
 {
-    public string enemyName;
     public GameObject enemyPrefab;
 }
 

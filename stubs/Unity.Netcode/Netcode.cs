@@ -26,7 +26,6 @@ namespace Unity.Netcode
         internal readonly Dictionary<ulong, NetworkObject> spawned = new();
         internal ulong nextObjectId = 1;
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer && IsClient;
         public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public bool ShutdownInProgress => false;

@@ -207,11 +207,7 @@ namespace UnityEngine
         public void SetColor(string property, Color value) => values[property] = value;
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetTexture(string property, Texture value) => values[property] = value;
-        public Color GetColor(string property) => values.TryGetValue(property, out var v) ? (Color)v : default;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) ? (float)v : 0f;
-        public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? (Texture)v : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Texture : Object
@@ -229,7 +225,6 @@ namespace UnityEngine
             this.width = width; this.height = height; pixels = new Color[width * height];
         }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 }
