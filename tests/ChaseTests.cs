@@ -55,15 +55,9 @@ public class ChaseTests
     {
         var player = World.Start();
         Level.EnterBuilding(player);
-        var other = new GameObject("Other player").AddComponent<PlayerControllerB>();
-        other.actualClientId = 1; other.isInsideFactory = true;
-        var eye = new GameObject("Camera");
-        eye.transform.SetParent(other.transform, false);
-        eye.transform.localPosition = Vector3.up * 1.6f;
-        other.gameplayCamera = eye.AddComponent<Camera>();
-        StartOfRound.Instance.allPlayerScripts = new[] { player, other };
+        var other = Level.AddPlayer(1, new Vector3(0f, 0f, 6f));
+        other.isInsideFactory = true;
         Plugin.ChaseSpeed.Value = 3f;
-        other.transform.position = new Vector3(0f, 0f, 6f);
         var mimic = World.Revealed(player, new Vector3(0f, 0f, 1f));
         Assert.Equal(1ul, mimic.Target);
 

@@ -60,6 +60,17 @@ public class PresentTests
     }
 
     [Fact]
+    public void TheSpawnPointIsPulledBackFromAWallAhead()
+    {
+        var player = World.Start();
+        Level.EnterBuilding(player);
+        player.transform.position = new Vector3(0f, 0f, 11.5f);
+        HUDManager.Instance.SubmitChat("/present");
+        Engine.Run(.5f);
+        Assert.Equal(11.7f, World.Presents.Single().transform.position.z, 3);
+    }
+
+    [Fact]
     public void PresentCommandRefusals()
     {
         void Refused(string tip)

@@ -15,25 +15,13 @@ public class SyncTests
     static void Deliver(ulong sender, string json) => Wire.Deliver(sender, Channel, World.Encode(json));
     static string Packet(int kind, string rest = "") => $"{{\"version\":2,\"kind\":{kind}{rest}}}";
 
-    static PlayerControllerB Remote(ulong client)
-    {
-        var other = new GameObject("Remote player").AddComponent<PlayerControllerB>();
-        other.actualClientId = client; other.isInsideFactory = true;
-        var eye = new GameObject("Camera");
-        eye.transform.SetParent(other.transform, false);
-        eye.transform.localPosition = Vector3.up * 1.6f;
-        other.gameplayCamera = eye.AddComponent<Camera>();
-        StartOfRound.Instance.allPlayerScripts = StartOfRound.Instance.allPlayerScripts.Append(other).ToArray();
-        NetworkManager.Singleton.ConnectClient(client);
-        return other;
-    }
-
     [Fact]
     public void TheHostSendsSnapshotsAnswersHellosHandlesRequestsAndSendsRemoteBites()
     {
         World.Start();
-        var remote = Remote(7);
-        remote.transform.position = new Vector3(0f, 0f, -2f);
+        var remote = Level.AddPlayer(7, new Vector3(0f, 0f, -2f));
+        remote.isInsideFactory = true;
+        NetworkManager.Singleton.ConnectClient(7);
         var mimic = World.Dormant(new Vector3(0f, 0f, 0f));
         Engine.Run(1f);
         var snapshots = SentTo(7);

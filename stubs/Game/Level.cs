@@ -1,6 +1,7 @@
 // Stand-in level for the host's part, shared by the example and the tests: a building with a
 // floor, walls, a nav area and loot markers, the ship beside it, the round objects, one local
 // player, and the game's present (a plain box mesh), a scrap item and a shovel.
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -42,16 +43,25 @@ public static class Level
         round.allItemsList = Items;
         round.randomMapSeed = 1234;
 
-        var player = new GameObject("Player").AddComponent<PlayerControllerB>();
-        player.transform.position = ShipPosition;
+        var player = AddPlayer(NetworkManager.ServerClientId, ShipPosition);
         player.isInHangarShipRoom = true;
+        round.localPlayerController = game.localPlayerController = player;
+        if (startHost) Spawn(ShovelItem, ShipPosition + new Vector3(0f, 0f, 1f));
+        return player;
+    }
+
+    /// <summary>A player of the given client joins the round at a position.</summary>
+    public static PlayerControllerB AddPlayer(ulong clientId, Vector3 position)
+    {
+        var player = new GameObject("Player " + clientId).AddComponent<PlayerControllerB>();
+        player.actualClientId = clientId;
+        player.transform.position = position;
         var eye = new GameObject("Camera");
         eye.transform.SetParent(player.transform, false);
         eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         player.gameplayCamera = eye.AddComponent<Camera>();
-        round.localPlayerController = game.localPlayerController = player;
-        round.allPlayerScripts = new[] { player };
-        if (startHost) Spawn(ShovelItem, ShipPosition + new Vector3(0f, 0f, 1f));
+        var round = StartOfRound.Instance;
+        round.allPlayerScripts = round.allPlayerScripts.Append(player).ToArray();
         return player;
     }
 
