@@ -171,7 +171,6 @@ public class GrabbableObject : NetworkBehaviour
         transform.rotation = playerHeldBy.transform.rotation;
     }
     public virtual void GrabItem() { }
-    public virtual void DiscardItem() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void LoadItemSaveData(int saveData) { }
@@ -292,7 +291,6 @@ namespace GameNetcodeStuff
             Release(item);
             item.transform.position = transform.position + transform.forward * .5f + Vector3.up;
             item.DropTo(item.GetItemFloorPosition(item.transform.position));
-            item.DiscardItem();
         }
         internal void Release(GrabbableObject item)
         {

@@ -13,11 +13,9 @@ namespace UnityEngine
         public int samples => data.Length / Math.Max(1, channels);
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => samples / (float)Math.Max(1, frequency);
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, data = new float[lengthSamples * channels], channels = channels, frequency = frequency };
         public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
-        public bool GetData(float[] values, int offsetSamples) { Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
     }
 
     public sealed class AudioSource : Behaviour
