@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Linq;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -55,9 +54,9 @@ public class SyncTests
         Assert.Contains("\"sequence\":1,", SentTo(7).First());
     }
 
-    static MimicGift Client(PlayerControllerB player = null)
+    static MimicGift Client()
     {
-        player ??= World.Start(host: false);
+        var player = World.Start(host: false);
         NetworkManager.Singleton.StartClient(3);
         player.actualClientId = 3;
         StartOfRound.Instance.LandShip();

@@ -172,7 +172,6 @@ public class GrabbableObject : NetworkBehaviour
     }
     public virtual void GrabItem() { }
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void LoadItemSaveData(int saveData) { }
     public void SetScrapValue(int setValueTo) => scrapValue = setValueTo;
 

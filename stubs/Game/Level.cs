@@ -46,7 +46,7 @@ public static class Level
         var player = AddPlayer(NetworkManager.ServerClientId, ShipPosition);
         player.isInHangarShipRoom = true;
         round.localPlayerController = game.localPlayerController = player;
-        if (startHost) Spawn(ShovelItem, ShipPosition + new Vector3(0f, 0f, 1f));
+        if (startHost) Spawn<Shovel>(ShovelItem, ShipPosition + new Vector3(0f, 0f, 1f));
         return player;
     }
 
@@ -84,7 +84,6 @@ public static class Level
         instance.GetComponent<NetworkObject>().Spawn();
         return instance.GetComponent<T>();
     }
-    public static GrabbableObject Spawn(Item item, Vector3 position) => Spawn<GrabbableObject>(item, position);
 
     /// <summary>The nearest free item within reach of the player.</summary>
     public static GrabbableObject ItemInFront(PlayerControllerB player)
