@@ -4,13 +4,14 @@ using System;
 using System.Globalization;
 using BepInEx;
 using PresentMimic;
+using PresentMimic.Visuals;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
 var player = Level.Build();
 Chainloader.LoadPlugin<Plugin>();
 Engine.Step();
-Console.WriteLine("Actions: chat TEXT | grab | use | slot N | hit | f8 | f9 | f10 | land | enter | leave | wait SECONDS | look | quit");
+Console.WriteLine("Actions: chat TEXT | grab | use | slot N | hit | go X Z | face X Z | f8 | f9 | f10 | land | enter | leave | wait SECONDS | look | quit");
 for (string line; (line = Console.ReadLine()) != null;)
 {
     var words = line.Trim().Split(' ', 2);
@@ -23,6 +24,12 @@ for (string line; (line = Console.ReadLine()) != null;)
             break;
         case "use": case "hit": player.ActivateItem(); break;
         case "slot": player.SwitchToItemSlot(int.Parse(words[1])); break;
+        case "go":
+            var target = Point(words[1]);
+            if (target != player.transform.position) player.transform.rotation = Quaternion.LookRotation(target - player.transform.position);
+            player.transform.position = target;
+            break;
+        case "face": player.transform.rotation = Quaternion.LookRotation(Point(words[1]) - player.transform.position); break;
         case "f8": Keyboard.current.f8Key.Press(); break;
         case "f9": Keyboard.current.f9Key.Press(); break;
         case "f10": Keyboard.current.f10Key.Press(); break;
@@ -39,6 +46,8 @@ for (string line; (line = Console.ReadLine()) != null;)
                 Console.WriteLine($"Mimic at {mimic.transform.position}, phase {mimic.Phase}, health {mimic.Health}{(mimic.isHeld ? ", held" : "")}");
             foreach (var item in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
                 if (item is not GiftBoxItem && item is not MimicGift) Console.WriteLine($"{item.itemProperties.itemName} at {item.transform.position}{(item.isHeld ? ", held" : "")}, value {item.scrapValue}");
+            foreach (var visual in UnityEngine.Object.FindObjectsOfType<PresentMimicVisual>())
+                if (visual.transform.parent == null) Console.WriteLine($"Preview at {visual.transform.position}, revealed {visual.RevealAmount:F2}");
             Console.WriteLine($"Player at {player.transform.position}, health {player.health}{(player.isPlayerDead ? ", dead" : "")}");
             break;
         case "quit": Application.Quit(); Engine.Step(); return;
@@ -48,3 +57,10 @@ for (string line; (line = Console.ReadLine()) != null;)
     Engine.Step();
 }
 Application.Quit();
+
+// A point on the floor the player stands on, from "X Z".
+Vector3 Point(string text)
+{
+    var xz = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    return new Vector3(float.Parse(xz[0], CultureInfo.InvariantCulture), player.transform.position.y, float.Parse(xz[1], CultureInfo.InvariantCulture));
+}

@@ -137,7 +137,7 @@ public sealed class HUDManager : NetworkBehaviour
         var player = GameNetworkManager.Instance.localPlayerController;
         if (!context.performed || player == null || !player.isTypingChat) return;
         player.isTypingChat = false;
-        if (!string.IsNullOrEmpty(chatTextField.text)) sentChat.Add(chatTextField.text);
+        if (!string.IsNullOrEmpty(chatTextField.text)) { sentChat.Add(chatTextField.text); Console.WriteLine("[Chat] " + chatTextField.text); }
         chatTextField.text = "";
     }
 }
