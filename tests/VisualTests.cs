@@ -99,6 +99,11 @@ public class VisualTests
         visual.SetPose(1f, 0f);
         Assert.True(Vector3.Distance(standing, foot.localPosition) > .05f);
 
+        // A centre line a few degrees off x keeps the forward reference, so its rings do not flip.
+        var tube = new MimicGeometry.Tube(10, 4);
+        tube.Update(t => new Vector3(t, .05f * (t - .5f) * (t - .5f), 0f), t => new Vector2(.1f, .1f));
+        for (var r = 0; r <= 10; r++) Assert.True(tube.Mesh.vertices[r * 4].z > .09f);
+
         Assert.Equal(.74f, PresentMimicVisual.JawAmount(-1f));
         Assert.Equal(1.15f, PresentMimicVisual.JawAmount(.27f), 3);
         Assert.Equal(.12f, PresentMimicVisual.JawAmount(.4f));

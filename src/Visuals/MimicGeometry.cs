@@ -164,10 +164,10 @@ internal static class MimicGeometry
                 var c = center(t);
                 // Central difference with clamped ends; at t = 0 it looks only forward by 0.005.
                 var tangent = (center(Mathf.Min(1f, t + .005f)) - center(Mathf.Max(0f, t - .005f))).normalized;
-                var side = Vector3.ProjectOnPlane(Vector3.right, tangent).normalized;
+                var side = Vector3.ProjectOnPlane(Vector3.right, tangent);
                 // When the tangent is nearly along x, projecting x gives almost nothing, so
                 // forward is used as the reference axis instead.
-                if (side.sqrMagnitude < .01f) side = Vector3.ProjectOnPlane(Vector3.forward, tangent).normalized;
+                side = (side.sqrMagnitude < .01f ? Vector3.ProjectOnPlane(Vector3.forward, tangent) : side).normalized;
                 var up = Vector3.Cross(tangent, side).normalized;
                 var scale = radius(t);
                 for (var c2 = 0; c2 < sides; c2++)
