@@ -12,7 +12,7 @@ namespace PresentMimic;
 /// Cursed variant of the game's /present gift roll. Safe gifts retain the
 /// vanilla open behaviour; an ambush gift becomes a fast chasing mimic.
 /// </summary>
-[BepInPlugin("JalbeRo.PresentMimic", "PresentMimic", "0.4.0")]
+[BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
 [BepInDependency("evaisa.lethallib", DependencyFlags.HardDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
@@ -54,7 +54,7 @@ public sealed class Plugin : BaseUnityPlugin
         // Assets are built before patching so patches that compare against MimicAssets.Definition
         // find it set.
         MimicAssets.Build();
-        patches = new Harmony("JalbeRo.PresentMimic");
+        patches = new Harmony(PluginInfo.PLUGIN_GUID);
         patches.PatchAll();
         // The runtime object survives scene loads; the StartOfRound patch below recreates it if it
         // has been destroyed.
