@@ -177,7 +177,7 @@ namespace PresentMimic
             }
             gift.Phase = target == null ? 3 : 2;
             bool attacking = gift.AttackAt > 0;
-            bool inReach = target != null && Vector3.Distance(target.transform.position, gift.transform.position) <= 1.8f;
+            bool inReach = target != null && Vector3.Distance(target.transform.position, gift.transform.position) <= MimicRules.BiteRange;
             // A bite starts only when in reach (1.8 units), off cooldown and in clear sight. The
             // state is broadcast at once so clients play the lunge in time.
             if (!attacking && target != null && inReach && now >= gift.NextAttack && Clear(gift.transform.position + Vector3.up * 1.3f, target.gameplayCamera.transform.position)) { gift.AttackAt = now; gift.AttackLanded = false; attacking = true; Broadcast(); }
@@ -227,7 +227,7 @@ namespace PresentMimic
             gift.ServerPosition = gift.transform.position; gift.ServerRotation = gift.transform.rotation;
             // The bite lands 0.38 seconds into the attack. CanBite checks range, line of sight and
             // the victim's state again at that moment.
-            if (gift.AttackAt > 0 && !gift.AttackLanded && now - gift.AttackAt >= .38f)
+            if (gift.AttackAt > 0 && !gift.AttackLanded && now - gift.AttackAt >= MimicRules.BiteContact)
             {
                 gift.AttackLanded = true;
                 var victim = Player(gift.Target);
@@ -239,7 +239,7 @@ namespace PresentMimic
             }
             // An attack lasts 0.8 seconds. The next one may start 1.05 seconds after this one
             // began, which leaves 0.25 seconds of cooldown after it ends.
-            if (gift.AttackAt > 0 && now - gift.AttackAt >= .8f) { gift.NextAttack = gift.AttackAt + 1.05f; gift.AttackAt = 0; Broadcast(); }
+            if (gift.AttackAt > 0 && now - gift.AttackAt >= MimicRules.BiteDuration) { gift.NextAttack = gift.AttackAt + MimicRules.BiteInterval; gift.AttackAt = 0; Broadcast(); }
         }
         private bool Clear(Vector3 a, Vector3 b) => !Physics.Linecast(a, b, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
         private void Broadcast()

@@ -72,7 +72,7 @@ internal sealed class MimicVoice : MonoBehaviour
         if (growl.volume <= .005f && growl.isPlaying) growl.Stop();
 
         // Each attack time sounds its bite once, 0.38 s after it starts; phase 4 is silent.
-        if (phase != 4 && attackAt > soundedBite && now - attackAt >= .38f)
+        if (phase != 4 && attackAt > soundedBite && now - attackAt >= MimicRules.BiteContact)
         { soundedBite = attackAt; voice.PlayOneShot(bite, .9f); }
         // A footstep plays each time the distance crosses another 0.95 m step. Volume goes from
         // 0.16 to 0.36 as speed rises toward 8.
