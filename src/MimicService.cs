@@ -69,7 +69,7 @@ namespace PresentMimic
                 nextHello = Time.unscaledTime + 5;
                 // Clients say hello every 5 seconds so the host sends them current state even if
                 // they joined after a snapshot.
-                Send((ulong)NetworkManager.ServerClientId, new Packet { kind = 0 });
+                Send(NetworkManager.ServerClientId, new Packet { kind = 0 });
             }
         }
 
@@ -108,11 +108,11 @@ namespace PresentMimic
         private void Request(Packet packet)
         {
             if (manager == null) return;
-            if (manager.IsServer) Handle(manager.LocalClientId, packet); else Send((ulong)NetworkManager.ServerClientId, packet);
+            if (manager.IsServer) Handle(manager.LocalClientId, packet); else Send(NetworkManager.ServerClientId, packet);
         }
 
         private MimicGift Find(ulong id) { return gifts.FirstOrDefault(g => g != null && g.IsSpawned && g.NetworkObjectId == id); }
-        private PlayerControllerB Player(ulong id) { var round1 = round; return round1 == null ? null : round1.allPlayerScripts.FirstOrDefault(p => p != null && p.actualClientId == id && p.isPlayerControlled && !p.isPlayerDead); }
+        private PlayerControllerB Player(ulong id) { return round == null ? null : round.allPlayerScripts.FirstOrDefault(p => p != null && p.actualClientId == id && p.isPlayerControlled && !p.isPlayerDead); }
 
         private void Handle(ulong sender, Packet packet)
         {
