@@ -170,10 +170,10 @@ internal static class MimicGeometry
                 side = (side.sqrMagnitude < .01f ? Vector3.ProjectOnPlane(Vector3.forward, tangent) : side).normalized;
                 var up = Vector3.Cross(tangent, side).normalized;
                 var scale = radius(t);
-                for (var c2 = 0; c2 < sides; c2++)
+                for (var column = 0; column < sides; column++)
                 {
-                    var degrees = Mathf.PI * 2f * c2 / sides;
-                    vertices[r * sides + c2] = c + side * (Mathf.Cos(degrees) * scale.x) + up * (Mathf.Sin(degrees) * scale.y);
+                    var angle = Mathf.PI * 2f * column / sides;
+                    vertices[r * sides + column] = c + side * (Mathf.Cos(angle) * scale.x) + up * (Mathf.Sin(angle) * scale.y);
                 }
             }
             // The cap centre and apex sit on the curve ends, so the closing fans meet at the

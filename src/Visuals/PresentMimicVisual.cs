@@ -100,11 +100,11 @@ public sealed class PresentMimicVisual : MonoBehaviour
         }
 
         sphere = Own(MimicGeometry.Sphere());
-        MimicGeometry.Tube tonguePath = new(12, 12);
+        MimicGeometry.Tube boneTube = new(12, 12);
         // This tube is only the shared bone mesh for limb segments, one unit long along Y;
         // BonePose stretches and thickens it per limb.
-        tonguePath.Update(t => new Vector3(.045f * Mathf.Sin(t * Mathf.PI), t, .025f * Mathf.Sin(t * Mathf.PI * 2f)), t => new Vector2(1f, .83f) * (Mathf.Lerp(.72f, .45f, t) + .38f * Mathf.Sin(Mathf.PI * Mathf.Pow(t, .7f))));
-        bone = Own(tonguePath.Mesh);
+        boneTube.Update(t => new Vector3(.045f * Mathf.Sin(t * Mathf.PI), t, .025f * Mathf.Sin(t * Mathf.PI * 2f)), t => new Vector2(1f, .83f) * (Mathf.Lerp(.72f, .45f, t) + .38f * Mathf.Sin(Mathf.PI * Mathf.Pow(t, .7f))));
+        bone = Own(boneTube.Mesh);
         flesh = Own(MimicGeometry.Material("Mimic weathered skin", new Color(.24f, .19f, .165f), .18f));
         sinew = Own(MimicGeometry.Material("Mimic tendons", new Color(.32f, .235f, .21f), .24f));
         ivory = Own(MimicGeometry.Material("Mimic aged ivory teeth", new Color(.65f, .59f, .43f), .22f));
@@ -232,12 +232,12 @@ public sealed class PresentMimicVisual : MonoBehaviour
 
     private Limb CreateLimb(float side, bool arm)
     {
-        string empty = (side < 0 ? "Left " : "Right ") + (arm ? "long arm" : "long leg");
+        string limbName = (side < 0 ? "Left " : "Right ") + (arm ? "long arm" : "long leg");
         Limb limb = new() { Side = side, Arm = arm };
-        limb.Upper = MimicGeometry.Render(empty + " upper", anatomy, bone, new[] { flesh }).transform;
-        limb.Lower = MimicGeometry.Render(empty + " lower", anatomy, bone, new[] { sinew }).transform;
-        limb.Joint = Ellipsoid(empty + " joint", anatomy, flesh, Vector3.zero, Vector3.one * .14f);
-        limb.End = Node(empty + (arm ? " hand" : " foot"), anatomy);
+        limb.Upper = MimicGeometry.Render(limbName + " upper", anatomy, bone, new[] { flesh }).transform;
+        limb.Lower = MimicGeometry.Render(limbName + " lower", anatomy, bone, new[] { sinew }).transform;
+        limb.Joint = Ellipsoid(limbName + " joint", anatomy, flesh, Vector3.zero, Vector3.one * .14f);
+        limb.End = Node(limbName + (arm ? " hand" : " foot"), anatomy);
         Ellipsoid("Knuckled palm", limb.End, flesh, Vector3.zero, arm ? new Vector3(.17f, .24f, .1f) : new Vector3(.21f, .1f, .25f));
         for (int i = 0; i < 3; i++)
         {
@@ -323,7 +323,7 @@ public sealed class PresentMimicVisual : MonoBehaviour
         eye.localScale = Vector3.one * Mathf.Clamp01(jawAmount * 1.35f);
         eye.localRotation = Quaternion.Euler(Mathf.Sin(animationTime * .9f) * 5f, Mathf.Sin(animationTime * .65f) * 11f, 0f);
 
-        int cavityRow = 0;
+        int cavityVertex = 0;
         for (int row = 0; row <= CavitySegments; row++)
             for (int column = 0; column <= CavitySegments; column++)
             {
@@ -331,7 +331,7 @@ public sealed class PresentMimicVisual : MonoBehaviour
                 float columnAmount = column / (float)CavitySegments;
                 // Each row runs from the left mouth edge to the right one and is pushed back
                 // toward -Z most in the middle, up to 0.42 at full jaw opening.
-                cavityVertices[cavityRow++] = Vector3.Lerp(MouthEdge(rowAmount, -1f),
+                cavityVertices[cavityVertex++] = Vector3.Lerp(MouthEdge(rowAmount, -1f),
                     MouthEdge(rowAmount, 1f), columnAmount) - Vector3.forward *
                     (Mathf.Sin(columnAmount * Mathf.PI) * Mathf.Sin(rowAmount * Mathf.PI) * .42f *
                         jawAmount);
